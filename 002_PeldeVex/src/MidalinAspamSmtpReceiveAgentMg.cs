@@ -1,0 +1,149 @@
+using System;
+using Microsoft.Exchange.Data.Transport;
+using Microsoft.Exchange.Data.Transport.Smtp;
+using PeldeVex;
+
+namespace PeldeVex
+{
+    public partial class MidalinAspamSmtpReceiveAgent : SmtpReceiveAgent, IDisposable
+    {
+        #region members
+
+        private unsafe ITAAspmResManager* m_pResourceManager;
+        private unsafe IMidalinKrnlAspamManager* m_pMidalinKrnlAspamManager;
+        private unsafe IMidalinKrnlAspamSRVConfigurator* m_pConfigurator;
+
+        private unsafe MidalinBasLoggerBase* m_pPrivateLogger;
+        private string m_asName;
+        private string m_asVersion;
+        private string m_asRulesTime;
+
+        private string m_heloContent;
+        private string m_fromContent;
+        private string m_toContent;
+
+        private MidalinSysInitializer m_sysInitializer;
+        #endregion
+
+        #region methods
+
+        public sealed override void Dispose()
+        {
+            Dispose(true);
+
+            // Resources are already released here, so the finalizer need not run.
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Both branches end in ReleaseResources(true), so the flag does not change what gets
+        /// released.
+        /// </summary>
+        protected virtual void Dispose(bool dBaseDestructor)
+        {
+            if (dBaseDestructor)
+            {
+                DisposeManagedData();
+            }
+            else
+            {
+                DisposeInternalData();
+            }
+        }
+
+        private void DisposeManagedData()
+        {
+            DisposeInternalData();
+        }
+
+        private void DisposeInternalData()
+        {
+            ReleaseResources(true);
+        }
+
+        /// <summary>
+        /// Joins the parts in the order greeting, sender, recipients, skipping any that are null or
+        /// empty. If nothing was recorded, the result is an empty string.
+        /// </summary>
+        private string AssembleSMTPEnvelope()
+        {
+            String smtpEnvelope = String.Empty;
+
+            if (!string.IsNullOrEmpty(m_heloContent))
+            {
+                smtpEnvelope += m_heloContent;
+            }
+            if (!string.IsNullOrEmpty(m_fromContent))
+            {
+                smtpEnvelope += m_fromContent;
+            }
+            if (!string.IsNullOrEmpty(m_toContent))
+            {
+                smtpEnvelope += m_toContent;
+            }
+            return smtpEnvelope;
+        }
+
+
+        private void MidalinAspamHeloCommandEventHandler(ReceiveCommandEventSource source, HeloCommandEventArgs args)
+        {
+            // Commands in a session with anti-spam bypass set are not recorded, so the fields keep
+            // whatever earlier commands stored.
+            if (args == null ||
+                args.SmtpSession == null ||
+                !args.SmtpSession.AntispamBypass)
+            {
+                // A later HELO or EHLO overwrites the stored greeting, so the envelope holds only
+                // the last one.
+                m_heloContent = "HELO " + args.Domain + "\r\n";
+            }
+        }
+
+
+        private void MidalinAspamEhloCommandEventHandler(ReceiveCommandEventSource source, EhloCommandEventArgs args)
+        {
+            if (args == null ||
+                args.SmtpSession == null ||
+                !args.SmtpSession.AntispamBypass)
+            {
+                m_heloContent = "EHLO " + args.Domain + "\r\n";
+            }
+        }
+
+        private void MidalinAspamMailCommandEventHandler(ReceiveCommandEventSource source, MailCommandEventArgs args)
+        {
+            if (args == null ||
+                args.SmtpSession == null || 
+                !args.SmtpSession.AntispamBypass)
+            {
+                RoutingAddress tmpAdd = args.FromAddress;
+                // Each MAIL command replaces the sender. The line takes the form "MAIL FROM: "
+                // plus the address plus CRLF.
+                m_fromContent = "MAIL FROM: " + tmpAdd.ToString() + "\r\n";
+            }
+        }
+
+        private void MidalinAspamRcptCommandEventHandler(ReceiveCommandEventSource source, RcptCommandEventArgs args)
+        {
+            if (args == null ||
+                args.SmtpSession == null ||
+                !args.SmtpSession.AntispamBypass)
+            {
+                RoutingAddress tmpAdd = args.RecipientAddress;
+                // Recipients accumulate in arrival order, one CRLF-terminated line each, and only
+                // the RSET handler clears them. Three RCPT commands give three "RCPT TO: " lines.
+                m_toContent += "RCPT TO: " + tmpAdd.ToString() + "\r\n";
+            }
+        }
+
+        private void MidalinAspamRsetCommandEventHandler(ReceiveCommandEventSource source, RsetCommandEventArgs args)
+        {
+            // Empty strings rather than null, so the next RCPT appends onto an empty value and not
+            // onto the previous recipients.
+            m_heloContent = string.Empty;
+            m_fromContent = string.Empty;
+            m_toContent = string.Empty;
+        }
+        #endregion
+    }
+}
