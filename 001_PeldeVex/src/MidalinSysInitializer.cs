@@ -35,6 +35,8 @@ protected virtual void Dispose(bool bCalledFromDispose)
 	if(bCalledFromDispose)
 	{
 		Module1.MidalinDestroySysBas();
+		// The core is down: the next GetInitializer initializes it again.
+		instance = null;
 	}
 	else
 	{

@@ -8,6 +8,51 @@ using Microsoft.Exchange.Data.Mime;
 
 internal static class Module1
 {
+	/// <summary>
+	/// Makes the code pages that GetCorrespondingCharset names known to StringToBytes.
+	/// </summary>
+	static Module1() {
+		Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+	}
+
+	/// <summary>
+	/// Negative when the core library could not be initialized.
+	/// </summary>
+	internal static int MidalinInitializeSysBas() {
+		return MidalinCore.MidalinInitializeSysBas();
+	}
+
+	internal static void MidalinDestroySysBas() {
+		MidalinCore.MidalinDestroySysBas();
+	}
+
+	/// <summary>
+	/// Frees a native object, whether the core or this module allocated it.
+	/// </summary>
+	internal static unsafe void delete(void* p) {
+		Marshal.FreeHGlobal((IntPtr)p);
+	}
+
+	/// <summary>
+	/// The loader takes ownership of the resource manager, which may be null when the core is not
+	/// initialized.
+	/// </summary>
+	internal static unsafe CMidalinResManagerLoader* CreateResManagerLoader(void* pResManager) {
+		CMidalinResManagerLoader* loader = (CMidalinResManagerLoader*)Marshal.AllocHGlobal(sizeof(CMidalinResManagerLoader));
+		loader->m_pResManager = pResManager;
+		return loader;
+	}
+
+	/// <summary>
+	/// Releases what the loader loaded; the loader itself is freed with delete.
+	/// </summary>
+	internal static unsafe void DestroyResManagerLoader(CMidalinResManagerLoader* loader) {
+		if (loader->m_pResManager != null) {
+			delete(loader->m_pResManager);
+			loader->m_pResManager = null;
+		}
+	}
+
 	internal static int MidalinBasLogCheckErrorCodeParam(int value) {
 		return value;
 	}
@@ -266,6 +311,17 @@ internal static class Module1
 	}
 
 	/// <summary>
+	/// The IStream's Read: reads from the .NET stream that the handle holds. Returns S_OK.
+	/// </summary>
+	internal static unsafe int ReadStream(IStreamOnDotNETStream* stream, void* buffer, uint byteCount, uint* bytesRead) {
+		int read = GetStreamFromHandle(&stream->m_streamHandle).Read(new Span<byte>(buffer, (int)byteCount));
+		if (bytesRead != null) {
+			*bytesRead = (uint)read;
+		}
+		return 0;
+	}
+
+	/// <summary>
 	/// Each of these stream operations always returns E_NOTIMPL.
 	/// </summary>
 	internal static unsafe int CopyStreamTo(IStreamOnDotNETStream* stream, IStream* target, _ULARGE_INTEGER byteCount, _ULARGE_INTEGER* bytesRead, _ULARGE_INTEGER* bytesWritten) {
@@ -290,6 +346,16 @@ internal static class Module1
 
 	internal static unsafe int CloneStream(IStreamOnDotNETStream* stream, IStream** clone) {
 		return -2147467263;
+	}
+
+	/// <summary>
+	/// Holds the stream in a new handle until FreeGCHandle; the result is freed with delete.
+	/// </summary>
+	internal static unsafe IStreamOnDotNETStream* CreateIStreamOnDotNETStream(Stream dotNetStream) {
+		IStreamOnDotNETStream* stream = (IStreamOnDotNETStream*)Marshal.AllocHGlobal(sizeof(IStreamOnDotNETStream));
+		stream->m_stream.Read = (delegate*<IStream*, void*, uint, uint*, int>)(delegate*<IStreamOnDotNETStream*, void*, uint, uint*, int>)&ReadStream;
+		*(long*)&stream->m_streamHandle = ((IntPtr)GCHandle.Alloc(dotNetStream)).ToInt64();
+		return stream;
 	}
 
 	/// <summary>

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Text;
+using Microsoft.Exchange.Data.Mime;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Smtp;
 using PeldeVex;
@@ -26,6 +29,23 @@ namespace PeldeVex
         #endregion
 
         #region methods
+
+        /// <summary>
+        /// The resource manager stays the factory's; the anti-spam manager is got from it at the
+        /// first message that is checked.
+        /// </summary>
+        public unsafe MidalinAspamSmtpReceiveAgent(ITAAspmResManager* pResourceManager, MidalinSysInitializer sysInitializer)
+        {
+            m_pResourceManager = pResourceManager;
+            m_sysInitializer = sysInitializer;
+
+            OnHeloCommand += new HeloCommandEventHandler(MidalinAspamHeloCommandEventHandler);
+            OnEhloCommand += new EhloCommandEventHandler(MidalinAspamEhloCommandEventHandler);
+            OnMailCommand += new MailCommandEventHandler(MidalinAspamMailCommandEventHandler);
+            OnRcptCommand += new RcptCommandEventHandler(MidalinAspamRcptCommandEventHandler);
+            OnRsetCommand += new RsetCommandEventHandler(MidalinAspamRsetCommandEventHandler);
+            OnEndOfData += new EndOfDataEventHandler(MidalinAspamEndOfDataEventHandler);
+        }
 
         public sealed override void Dispose()
         {
@@ -84,6 +104,64 @@ namespace PeldeVex
             return smtpEnvelope;
         }
 
+
+        /// <summary>
+        /// The anti-spam manager is released with true; what one message needs, its stream, is
+        /// released as soon as the message is checked.
+        /// </summary>
+        private unsafe void ReleaseResources(bool bReleaseAll)
+        {
+            if (bReleaseAll && m_pMidalinKrnlAspamManager != null)
+            {
+                Module1.delete(m_pMidalinKrnlAspamManager);
+                m_pMidalinKrnlAspamManager = null;
+                m_asName = null;
+                m_asVersion = null;
+                m_asRulesTime = null;
+            }
+        }
+
+        /// <summary>
+        /// Hands the SMTP envelope followed by the message's MIME text to the anti-spam manager and
+        /// adds the verdict to the message as the X-Midalin-Antispam header.
+        /// </summary>
+        private unsafe void CheckMessage(MailItem mailItem)
+        {
+            if (m_pMidalinKrnlAspamManager == null && m_pResourceManager != null)
+            {
+                m_pMidalinKrnlAspamManager = ITAAspmResManager.GetAspamManager(m_pResourceManager, out m_asName, out m_asVersion, out m_asRulesTime);
+            }
+            if (m_pMidalinKrnlAspamManager == null)
+            {
+                return;
+            }
+
+            MemoryStream content = new MemoryStream();
+            byte[] envelope = Encoding.ASCII.GetBytes(AssembleSMTPEnvelope());
+            content.Write(envelope, 0, envelope.Length);
+            mailItem.GetMimeReadStream().CopyTo(content);
+            content.Position = 0;
+
+            bool isSpam;
+            using (ScanStreamHolder scanStreamHolder = new ScanStreamHolder())
+            {
+                scanStreamHolder.Initialize(content);
+                isSpam = IMidalinKrnlAspamManager.IsSpam(m_pMidalinKrnlAspamManager, scanStreamHolder.GetIMidalinStream());
+            }
+
+            string verdict = (isSpam ? "spam" : "clean") + "; " + m_asName + " " + m_asVersion + "; rules " + m_asRulesTime;
+            mailItem.Message.MimeDocument.RootPart.Headers.AppendChild(new TextHeader("X-Midalin-Antispam", verdict));
+        }
+
+        private void MidalinAspamEndOfDataEventHandler(ReceiveMessageEventSource source, EndOfDataEventArgs args)
+        {
+            if (args != null && args.MailItem != null &&
+                (args.SmtpSession == null || !args.SmtpSession.AntispamBypass))
+            {
+                CheckMessage(args.MailItem);
+            }
+            ReleaseResources(false);
+        }
 
         private void MidalinAspamHeloCommandEventHandler(ReceiveCommandEventSource source, HeloCommandEventArgs args)
         {

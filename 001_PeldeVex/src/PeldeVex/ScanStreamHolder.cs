@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using Microsoft.Exchange.Data.Mime;
-using Microsoft.Exchange.Data.Common;
 
 namespace PeldeVex
 {
@@ -49,6 +48,43 @@ namespace PeldeVex
 			{
 				this.Destroy();
 			}
+		}
+
+		/// <summary>
+		/// Builds the chain over the stream: an IStream holding it, the core's seekable stream over
+		/// that, and the core's IMidalinStream over the seekable stream.
+		/// </summary>
+		unsafe public void Initialize(Stream stream)
+		{
+			m_originalStream = stream;
+			m_pIStreamOnDotNetStream = Module1.CreateIStreamOnDotNETStream(stream);
+			m_pMidalinBasSeekableStreamOnIStream = MidalinBasSeekableStreamOnIStream.Create((IStream *)m_pIStreamOnDotNetStream);
+			m_pIMidalinStreamOnSeekableStream = IMidalinStreamOnSeekableStream.Create(m_pMidalinBasSeekableStreamOnIStream);
+		}
+
+		/// <summary>
+		/// Takes the chain down from the outermost wrapper, nulling each pointer, so a second call
+		/// does nothing.
+		/// </summary>
+		unsafe private void Destroy()
+		{
+			if (m_pIMidalinStreamOnSeekableStream != null)
+			{
+				Module1.delete(m_pIMidalinStreamOnSeekableStream);
+				m_pIMidalinStreamOnSeekableStream = null;
+			}
+			if (m_pMidalinBasSeekableStreamOnIStream != null)
+			{
+				Module1.delete(m_pMidalinBasSeekableStreamOnIStream);
+				m_pMidalinBasSeekableStreamOnIStream = null;
+			}
+			if (m_pIStreamOnDotNetStream != null)
+			{
+				Module1.FreeGCHandle(&m_pIStreamOnDotNetStream->m_streamHandle);
+				Module1.delete(m_pIStreamOnDotNetStream);
+				m_pIStreamOnDotNetStream = null;
+			}
+			m_originalStream = null;
 		}
 		#endregion
 

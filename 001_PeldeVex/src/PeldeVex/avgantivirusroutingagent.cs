@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-using Microsoft.Exchange.Data.Common;
 using Microsoft.Exchange.Data.Mime;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Email;
@@ -18,6 +17,16 @@ namespace PeldeVex
 	{
 		#region member_functions
 		#region CONSTRUCTION_AND_CLEANUP
+		/// <summary>
+		/// Initializes the core and loads the antivirus resource manager, which is null when the
+		/// core could not be initialized.
+		/// </summary>
+		unsafe public MidalinAntivirusRoutingAgentFactory() : base()
+		{
+			this.m_sysInitializer = MidalinSysInitializer.GetInitializer();
+			this.m_pResManagerLoader = Module1.CreateResManagerLoader(ITAAVResManager.Create());
+			this.m_pResManager = (ITAAVResManager *)this.m_pResManagerLoader->m_pResManager;
+		}
 
 		~MidalinAntivirusRoutingAgentFactory()
 		{
@@ -70,6 +79,18 @@ namespace PeldeVex
 		}
 		#endregion
 		#endregion // end of member_functions
+
+		#region INTERFACE_FUNCTIONS
+		unsafe public override RoutingAgent CreateAgent(SmtpServer server)
+		{
+			return new MidalinAntivirusRoutingAgent(new MidalinSrvMailScanner(this.m_pResManager));
+		}
+
+		public override void Close()
+		{
+			this.ReleaseResManagerLoader();
+		}
+		#endregion
 
 		#region CONSTANTS
 		#endregion
@@ -197,6 +218,16 @@ namespace PeldeVex
 	{
 		#region member_functions
 		#region CONSTRUCTION_AND_CLEANUP
+		/// <summary>
+		/// Initializes the core and loads the antivirus resource manager, which is null when the
+		/// core could not be initialized.
+		/// </summary>
+		unsafe public MidalinAntivirusSmtpReceiveAgentFactory() : base()
+		{
+			this.m_sysInitializer = MidalinSysInitializer.GetInitializer();
+			this.m_pResManagerLoader = Module1.CreateResManagerLoader(ITAAVResManager.Create());
+			this.m_pResManager = (ITAAVResManager *)this.m_pResManagerLoader->m_pResManager;
+		}
 
 		~MidalinAntivirusSmtpReceiveAgentFactory()
 		{
@@ -247,6 +278,18 @@ namespace PeldeVex
 		}
 		#endregion
 		#endregion // end of member_functions
+
+		#region INTERFACE_FUNCTIONS
+		unsafe public override SmtpReceiveAgent CreateAgent(SmtpServer server)
+		{
+			return new MidalinAntivirusSmtpReceiveAgent(new MidalinSrvMailScanner(this.m_pResManager));
+		}
+
+		public override void Close()
+		{
+			this.ReleaseResManagerLoader();
+		}
+		#endregion
 
 		#region CONSTANTS
 		#endregion
