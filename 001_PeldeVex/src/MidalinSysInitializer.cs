@@ -27,11 +27,16 @@ public void Dispose()
 }
 	
 /// <summary>
-/// Both paths call MidalinDestroySysBas, so the core library is torn down on explicit Dispose and
-/// again from the finalizer unless SuppressFinalize ran.
+/// Both paths call MidalinDestroySysBas, so the core library is torn down once, on explicit
+/// Dispose or else from the finalizer.
 /// </summary>
 protected virtual void Dispose(bool bCalledFromDispose)
 {
+	if(m_bDisposed)
+	{
+		return;
+	}
+	m_bDisposed = true;
 	if(bCalledFromDispose)
 	{
 		Module1.MidalinDestroySysBas();
@@ -59,9 +64,11 @@ public static MidalinSysInitializer GetInitializer()
 	{
 		instance = new MidalinSysInitializer();
 		// A negative result from MidalinInitializeSysBas means initialization failed; the
-		// instance is dropped so the next call retries initialization.
+		// instance is dropped so the next call retries initialization, and its finalizer must
+		// not destroy the core that a later instance initializes.
 		if( instance != null && Module1.MidalinInitializeSysBas() < 0 )
 		{
+			System.GC.SuppressFinalize(instance);
 			instance = null;
 		}
 	}
@@ -72,4 +79,6 @@ public static MidalinSysInitializer GetInitializer()
 /// Shared by every caller; GetInitializer does no locking around it.
 /// </summary>
 private static MidalinSysInitializer instance = null;
+
+private bool m_bDisposed = false;
 }

@@ -196,10 +196,14 @@ namespace PeldeVex
 					return;
 				}
 
-				// Not wrapped in try/finally, so if ProcessMessage throws, the release call after
-				// it is skipped.
-				this.m_virusScanner.ProcessMessage(args.MailItem.Message);
-				this.m_virusScanner.ReleaseResources(true);
+				try
+				{
+					this.m_virusScanner.ProcessMessage(args.MailItem.Message);
+				}
+				finally
+				{
+					this.m_virusScanner.ReleaseResources(true);
+				}
 			}
 		}
 		#endregion
