@@ -61,15 +61,15 @@ internal static class Module1
 	/// Each pair is exchanged in turn. The vector and other arguments are not read.
 	/// </summary>
 	internal static unsafe void SwapVectorPointers(VectorPointers* vector, char** myFirst, char** myLast, char** myEnd, char** thatFirst, char** thatLast, char** thatEnd, VectorPointers* other) {
-		char* temp = *(char**)myFirst;
-		*(char**)myFirst = *(char**)thatFirst;
-		*(char**)thatFirst = temp;
-		char* temp2 = *(char**)myLast;
-		*(char**)myLast = *(char**)thatLast;
-		*(char**)thatLast = temp2;
-		char* temp3 = *(char**)myEnd;
-		*(char**)myEnd = *(char**)thatEnd;
-		*(char**)thatEnd = temp3;
+		char* first = *myFirst;
+		*myFirst = *thatFirst;
+		*thatFirst = first;
+		char* last = *myLast;
+		*myLast = *thatLast;
+		*thatLast = last;
+		char* end = *myEnd;
+		*myEnd = *thatEnd;
+		*thatEnd = end;
 	}
 
 	/// <summary>
@@ -78,42 +78,39 @@ internal static class Module1
 	/// </summary>
 	internal static bool GetChildMimeParts(MimePart mimePart, IList<MimePart> childMimeParts) {
 		childMimeParts.Clear();
-		bool result = mimePart.IsMultipart;
-		if (!result) {
+		if (!mimePart.IsMultipart) {
 			return true;
 		}
 		MimeNode mimeNode = mimePart.FirstChild;
-		MimeNode mimeNode2 = mimeNode;
-		if (mimeNode2 != null) {
+		if (mimeNode != null) {
 			do {
 				// The exact type is compared, so only nodes whose runtime type is MimePart itself
 				// are collected.
-				if (mimeNode2.GetType() == typeof(MimePart))
-					childMimeParts.Add((MimePart)mimeNode2);
-				mimeNode2 = mimeNode2.NextSibling;
-			} while (mimeNode2 != null);
+				if (mimeNode.GetType() == typeof(MimePart))
+					childMimeParts.Add((MimePart)mimeNode);
+				mimeNode = mimeNode.NextSibling;
+			} while (mimeNode != null);
 		}
 		return true;
 	}
 
 	/// <summary>
 	/// The parameter name is matched without regard to case, and the first match is returned. The
-	/// loop leaves mimeNode2 null when nothing matches, so the cast yields null.
+	/// loop leaves mimeNode null when nothing matches, so the cast yields null.
 	/// </summary>
 	internal static MimeParameter FindMimeParameter(Header mimeHeader, string parameterName) {
 		MimeNode mimeNode = mimeHeader.FirstChild;
-		MimeNode mimeNode2 = mimeNode;
-		if (mimeNode2 != null) {
+		if (mimeNode != null) {
 			do {
 				// The exact type is compared, so subclasses of MimeParameter are skipped.
-				if (mimeNode2.GetType() == typeof(MimeParameter)) {
-					if (string.Compare(((MimeParameter)mimeNode2).Name, parameterName, true) == 0) {
+				if (mimeNode.GetType() == typeof(MimeParameter)) {
+					if (string.Compare(((MimeParameter)mimeNode).Name, parameterName, true) == 0) {
 						break;
 					}
 				}
-				mimeNode2 = mimeNode2.NextSibling;
-			} while (mimeNode2 != null);
-			return (MimeParameter)mimeNode2;
+				mimeNode = mimeNode.NextSibling;
+			} while (mimeNode != null);
+			return (MimeParameter)mimeNode;
 		}
 		return null;
 	}
@@ -220,12 +217,10 @@ internal static class Module1
 	/// A value ending in a separator becomes empty.
 	/// </summary>
 	internal static string CheckAndNormalizeFileNameParameter(string fileNameParameterValue) {
-		char[] trimChars = new char[2];
-		trimChars[0] = '\\';
-		trimChars[1] = '/';
-		int num = fileNameParameterValue.LastIndexOfAny(trimChars);
-		if (num != -1) {
-			return fileNameParameterValue.Substring(num + 1);
+		char[] separators = { '\\', '/' };
+		int separatorIndex = fileNameParameterValue.LastIndexOfAny(separators);
+		if (separatorIndex != -1) {
+			return fileNameParameterValue.Substring(separatorIndex + 1);
 		}
 		return fileNameParameterValue;
 	}
@@ -261,17 +256,17 @@ internal static class Module1
 			return MidalinKrnlEmailPartType.Body;
 		}
 		MidalinKrnlEmailPartType midalinKrnlEmailPartType = MidalinKrnlEmailPartType.Body;
-		MimePart mimePart2 = mimePart;
-		bool result = false;
+		MimePart currentPart = mimePart;
+		bool found = false;
 		ContentDispositionHeader contentDispositionHeader;
-		while (!result) {
-			contentDispositionHeader = (ContentDispositionHeader)mimePart2.Headers.FindFirst(HeaderId.ContentDisposition);
+		while (!found) {
+			contentDispositionHeader = (ContentDispositionHeader)currentPart.Headers.FindFirst(HeaderId.ContentDisposition);
 			if (contentDispositionHeader != null) {
-				string b = contentDispositionHeader.Value;
-				result = true;
-				if (string.Compare(b, "attachment", true) == 0) {
+				string disposition = contentDispositionHeader.Value;
+				found = true;
+				if (string.Compare(disposition, "attachment", true) == 0) {
 					midalinKrnlEmailPartType = MidalinKrnlEmailPartType.Attachment;
-				} else if (string.Compare(b, "inline", true) != 0) {
+				} else if (string.Compare(disposition, "inline", true) != 0) {
 					MimeParameter p = FindMimeParameter(contentDispositionHeader, "filename");
 					if (p != null && !string.IsNullOrEmpty(p.Value)) {
 						midalinKrnlEmailPartType = MidalinKrnlEmailPartType.AttachmentName;
@@ -293,9 +288,9 @@ internal static class Module1
 			} else {
 				// The loop ends when the root's null Parent is reached. In that case no
 				// disposition was found anywhere and the result is Body.
-				mimePart2 = (MimePart)mimePart2.Parent;
+				currentPart = (MimePart)currentPart.Parent;
 			}
-			if (mimePart2 == null) {
+			if (currentPart == null) {
 				break;
 			}
 		}
@@ -303,7 +298,7 @@ internal static class Module1
 	}
 
 	internal static unsafe IMidalinKrnlDetection* GetDetectionInterface(CDetectionInfo* detectionInfo) {
-		return *(IMidalinKrnlDetection**)detectionInfo;
+		return detectionInfo->m_pDetection;
 	}
 
 	internal static unsafe bool IsStreamWrapperAttached(MidalinBasSeekableStreamOnIStream* stream) {
@@ -354,7 +349,7 @@ internal static class Module1
 	internal static unsafe IStreamOnDotNETStream* CreateIStreamOnDotNETStream(Stream dotNetStream) {
 		IStreamOnDotNETStream* stream = (IStreamOnDotNETStream*)Marshal.AllocHGlobal(sizeof(IStreamOnDotNETStream));
 		stream->m_stream.Read = (delegate*<IStream*, void*, uint, uint*, int>)(delegate*<IStreamOnDotNETStream*, void*, uint, uint*, int>)&ReadStream;
-		*(long*)&stream->m_streamHandle = ((IntPtr)GCHandle.Alloc(dotNetStream)).ToInt64();
+		stream->m_streamHandle.m_handle = ((IntPtr)GCHandle.Alloc(dotNetStream)).ToInt64();
 		return stream;
 	}
 
@@ -364,18 +359,16 @@ internal static class Module1
 	/// </summary>
 	[DebuggerStepThrough]
 	internal static unsafe void FreeGCHandle(GCHandleSlot* slot) {
-		IntPtr handlePointer = new IntPtr(*(long*)slot);
-		GCHandle handle = (GCHandle)handlePointer;
+		GCHandle handle = (GCHandle)new IntPtr(slot->m_handle);
 		handle.Free();
-		*(long*)slot = 0L;
+		slot->m_handle = 0L;
 	}
 
 	/// <summary>
 	/// The handle's target must be a Stream, or the cast throws.
 	/// </summary>
 	internal static unsafe Stream GetStreamFromHandle(GCHandleSlot* slot) {
-		IntPtr handlePointer = new IntPtr(*(long*)slot);
-		GCHandle handle = (GCHandle)handlePointer;
+		GCHandle handle = (GCHandle)new IntPtr(slot->m_handle);
 		return (Stream)handle.Target;
 	}
 }

@@ -136,7 +136,7 @@ namespace PeldeVex
 			using (ScanStreamHolder scanStreamHolder = new ScanStreamHolder())
 			{
 				scanStreamHolder.Initialize(content);
-				IMidalinSrvScanManager.ScanStream(m_pScanManager, scanStreamHolder.GetIMidalinStream(), partType, fileName, (IMidalinKrnlDetection **)&detectionInfo);
+				IMidalinSrvScanManager.ScanStream(m_pScanManager, scanStreamHolder.GetIMidalinStream(), partType, fileName, &detectionInfo.m_pDetection);
 			}
 			IMidalinKrnlDetection * pDetection = Module1.GetDetectionInterface(&detectionInfo);
 			if (pDetection == null)
