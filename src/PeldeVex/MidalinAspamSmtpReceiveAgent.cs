@@ -4,7 +4,6 @@ using System.Text;
 using Microsoft.Exchange.Data.Mime;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Smtp;
-using PeldeVex;
 
 namespace PeldeVex
 {
@@ -59,9 +58,9 @@ namespace PeldeVex
         /// Both branches end in ReleaseResources(true), so the flag does not change what gets
         /// released.
         /// </summary>
-        protected virtual void Dispose(bool dBaseDestructor)
+        protected virtual void Dispose(bool bCalledFromDispose)
         {
-            if (dBaseDestructor)
+            if (bCalledFromDispose)
             {
                 DisposeManagedData();
             }
@@ -194,10 +193,9 @@ namespace PeldeVex
                 args.SmtpSession == null || 
                 !args.SmtpSession.AntispamBypass)
             {
-                RoutingAddress tmpAdd = args.FromAddress;
                 // Each MAIL command replaces the sender. The line takes the form "MAIL FROM: "
                 // plus the address plus CRLF.
-                m_fromContent = "MAIL FROM: " + tmpAdd.ToString() + "\r\n";
+                m_fromContent = "MAIL FROM: " + args.FromAddress.ToString() + "\r\n";
             }
         }
 
@@ -207,10 +205,9 @@ namespace PeldeVex
                 args.SmtpSession == null ||
                 !args.SmtpSession.AntispamBypass)
             {
-                RoutingAddress tmpAdd = args.RecipientAddress;
                 // Recipients accumulate in arrival order, one CRLF-terminated line each, and only
                 // the RSET handler clears them. Three RCPT commands give three "RCPT TO: " lines.
-                m_toContent += "RCPT TO: " + tmpAdd.ToString() + "\r\n";
+                m_toContent += "RCPT TO: " + args.RecipientAddress.ToString() + "\r\n";
             }
         }
 

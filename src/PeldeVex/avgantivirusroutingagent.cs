@@ -67,12 +67,10 @@ namespace PeldeVex
 			CMidalinResManagerLoader * pResManagerLoader = m_pResManagerLoader;
 			if(pResManagerLoader != null)
 			{
-				CMidalinResManagerLoader * pTmp = pResManagerLoader;
-				
 				// Destroy must run before delete, because after delete the pointer no longer
 				// refers to a live object.
-				Module1.DestroyResManagerLoader(pTmp);
-				Module1.delete(pTmp);
+				Module1.DestroyResManagerLoader(pResManagerLoader);
+				Module1.delete(pResManagerLoader);
 
 				m_pResManagerLoader = null;
 			}
@@ -272,10 +270,8 @@ namespace PeldeVex
 			CMidalinResManagerLoader * pResManagerLoader = m_pResManagerLoader;
 			if(pResManagerLoader != null)
 			{
-				CMidalinResManagerLoader * pTmp = pResManagerLoader;
-				
-				Module1.DestroyResManagerLoader(pTmp);
-				Module1.delete(pTmp);
+				Module1.DestroyResManagerLoader(pResManagerLoader);
+				Module1.delete(pResManagerLoader);
 
 				m_pResManagerLoader = null;
 			}
@@ -398,10 +394,10 @@ namespace PeldeVex
 		public void MidalinAntivirusDisconnectEventHandler(DisconnectEventSource source, DisconnectEventArgs args)
 		{
 			// Copied to a local so the null check and the call use the same reference.
-			MidalinSrvMailScanner tmpRef = this.m_virusScanner;
-			if (tmpRef != null)
+			MidalinSrvMailScanner virusScanner = this.m_virusScanner;
+			if (virusScanner != null)
 			{
-				tmpRef.ReleaseResources(true);
+				virusScanner.ReleaseResources(true);
 			}
 		}
 
